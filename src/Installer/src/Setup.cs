@@ -112,7 +112,8 @@ namespace Reborn.Setup
         {
             string here = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
             if (File.Exists(Path.Combine(here, "reexe.exe")) || File.Exists(Path.Combine(here, "rebpatch.inf"))) return here;
-            string drive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+            string win = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+            string drive = win.Length > 0 ? Path.GetPathRoot(win) : "";
             return Path.Combine(string.IsNullOrEmpty(drive) ? "C:\\" : drive, "Reborn");
         }
 
