@@ -195,7 +195,7 @@ namespace Reborn.Core
                 plan.Warnings.Add("Převzatý soubor " + t.Path + " se liší od vydání – ponechán.");
                 return null;
             }
-            return hash == null ? "jiná velikost" : "poškozený";
+            return hash == null ? "jiná velikost" : "jiný obsah";
         }
     }
 }
