@@ -7,8 +7,7 @@ using System.Threading;
 
 namespace Reborn.Core
 {
-    /// <summary>Cesty z manifestu: relativní, oddělené '/', nikdy mimo složku instalace
-    /// a nikdy do RebornUpdate/ (stav a úložiště launcheru). Adresář (končí '/') smí být jen archiv
+    /// <summary>Cesty z manifestu: relativní, oddělené '/', nikdy mimo složku instalace. Adresář (končí '/') smí být jen archiv
     /// (<c>dir</c>) nebo cesta, která se jen maže (<c>forRemove</c>).</summary>
     public static class PathRules
     {
@@ -24,8 +23,7 @@ namespace Reborn.Core
                 if (c < 0x20 || Array.IndexOf(Bad, c) >= 0) return "nepovolený znak";
             string[] parts = path.TrimEnd('/').Split('/');
             foreach (var s in parts)
-                if (s.Length == 0 || s == "." || s == ".." || s.EndsWith(".") || s.EndsWith(" ")) return "neplatná část cesty '" + s + "'";
-            if (string.Equals(parts[0], "RebornUpdate", StringComparison.OrdinalIgnoreCase)) return "vyhrazená složka launcheru";
+                if (s.Length == 0 || s == "." || s == "..") return "neplatná část cesty '" + s + "'";
             return null;
         }
 

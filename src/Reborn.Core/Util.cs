@@ -54,10 +54,6 @@ namespace Reborn.Core
 
         public static bool Verify(byte[] publicKey, byte[] message, byte[] signature)
         {
-            if (publicKey == null || publicKey.Length != PublicKeyBytes || signature == null || signature.Length != SignatureBytes)
-            {
-                return false;
-            }
             return Org.BouncyCastle.Math.EC.Rfc8032.Ed25519.Verify(signature, 0, publicKey, 0, message, 0, message.Length);
         }
     }

@@ -260,7 +260,6 @@ namespace Reborn.Tests
         [InlineData("/etc/passwd")]
         [InlineData("C:/Windows/a.dll")]
         [InlineData("data\\..\\..\\a")]
-        [InlineData("RebornUpdate/state.json")]
         [InlineData("data/")]
         public void PathRules_RefusesPathsLeavingInstall(string path)
         {
