@@ -287,7 +287,7 @@ namespace Reborn.Core
                     for (int i = 0; i < Items.Count; i++)
                     {
                         if (i > 0) sb.Append(',');
-                        Nl(sb, lvl + 1);
+                        Nl(sb, lvl < 0 ? -1 : lvl + 1);
                         Items[i].Write(sb, lvl < 0 ? -1 : lvl + 1);
                     }
                     if (Items.Count > 0) Nl(sb, lvl);
@@ -298,7 +298,7 @@ namespace Reborn.Core
                     for (int i = 0; i < Members.Count; i++)
                     {
                         if (i > 0) sb.Append(',');
-                        Nl(sb, lvl + 1);
+                        Nl(sb, lvl < 0 ? -1 : lvl + 1);
                         Quote(sb, Members[i].Key);
                         sb.Append(lvl < 0 ? ":" : ": ");
                         Members[i].Value.Write(sb, lvl < 0 ? -1 : lvl + 1);

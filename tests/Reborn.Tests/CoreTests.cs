@@ -163,6 +163,7 @@ namespace Reborn.Tests
                 .Set("a", JsonValue.NewArray().Add(JsonValue.Num(-5)).Add(JsonValue.Bool(true)).Add(JsonValue.Null));
             foreach (bool indent in new[] { true, false })
                 Assert.Equal(v.ToJson(false), JsonValue.Parse(v.ToJson(indent)).ToJson(false));
+            Assert.DoesNotContain("\n", v.ToJson(false));
         }
     }
 }
