@@ -128,7 +128,7 @@ namespace Reborn.Core
                 if (it.Target == null || it.Target.Source.Archive == null)
                 {
                     string lp = PathRules.ToLocal(InstallDir, it.Path,
-                        it.Action != PlanAction.Download ? true : false, false);
+                        it.Action != PlanAction.Download, false);
                     if (FileOps.IsLocked(lp))
                         throw new FileLockedException(lp, null);
                 }
