@@ -30,7 +30,7 @@ namespace Reborn.Setup
         private readonly FlatProgress progress = new FlatProgress();
         private readonly Button btnInstall = new Button();
         private readonly Button btnBrowse = new Button();
-        private readonly System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource();
+        private readonly CancellationTokenSource cts = new CancellationTokenSource();
 
         public SetupForm(List<string> roots)
         {
@@ -183,7 +183,7 @@ namespace Reborn.Setup
                     {
                         long now = Environment.TickCount;
                         if (now - lastUi < 300 && p.Done < p.Total) return; lastUi = now;
-                        Ui(() => { progress.Value = p.Total > 0 ? (int)(p.Done * 1000L / p.Total) : 0;
+                        Ui(() => { progress.Value = p.Total > 0 ? (int)(p.Done * progress.Maximum / p.Total) : 0;
                             lblStatus.Text = (p.Phase == "rozbalování" ? "Rozbaluji " : "Stahuji ") + p.File + " – " + Gb(p.Done) + " / " + Gb(total); });
                     }, cts.Token);
                     // 2) launcher do složky hry
@@ -194,7 +194,7 @@ namespace Reborn.Setup
                     Log.Info("Instalace hotová: staženo " + res.Downloaded + " souborů, " + res.DownloadedBytes + " B");
                     Ui(() =>
                     {
-                        progress.Value = 1000; lblStatus.Text = "Hotovo. Spouštím Reborn…";
+                        progress.Value = progress.Maximum; lblStatus.Text = "Hotovo. Spouštím Reborn…";
                         try { Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = dir, UseShellExecute = false }).Dispose(); }
                         catch (Exception ex) { Log.Error("Spuštění launcheru", ex); }
                         busy = false; Close();
