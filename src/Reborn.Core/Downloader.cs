@@ -32,7 +32,8 @@ namespace Reborn.Core
             req.UserAgent = UserAgent;
             req.Timeout = 30000;
             req.ReadWriteTimeout = 60000;
-            return req.GetResponse().GetResponseStream();
+            try { return req.GetResponse().GetResponseStream(); }
+            catch (WebException e) { if (e.Response != null) e.Response.Close(); throw; }
         }
     }
 

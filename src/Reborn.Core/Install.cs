@@ -17,7 +17,7 @@ namespace Reborn.Core
                                       Environment.SpecialFolder.Windows })
             {
                 string sf = Environment.GetFolderPath(f);
-                if (!string.IsNullOrEmpty(sf) && full.StartsWith(sf.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(sf) && (full + Path.DirectorySeparatorChar).StartsWith(sf.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return "Do " + sf + " hru neinstaluj – bez práv správce tam nemůže ukládat nastavení. "
                            + "Zvol např. C:\\Reborn.";
             }
